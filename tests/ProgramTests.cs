@@ -31,10 +31,24 @@ namespace RubyTMIX_ImgPostProc.Tests
             return Path.Combine(Dir, Name);
         }
 
+        static ImageFormat FormatOf(string Ext)
+        {
+            switch (Ext)
+            {
+                case ".png": return ImageFormat.Png;
+                case ".jpg":
+                case ".jpeg": return ImageFormat.Jpeg;
+                case ".bmp": return ImageFormat.Bmp;
+                case ".gif": return ImageFormat.Gif;
+                default: return ImageFormat.Tiff;
+            }
+        }
+
         /// <summary>
-        /// Writes an image that is red in its top half and blue in its bottom half.
+        /// Writes an image, in the format its extension names, that is red in its top half and
+        /// blue in its bottom half.
         /// </summary>
-        string MakeImage(string Name, int Width, int Height, ImageFormat Format)
+        string MakeImage(string Name, int Width, int Height)
         {
             using (Bitmap Img = new Bitmap(Width, Height))
             {
@@ -45,7 +59,7 @@ namespace RubyTMIX_ImgPostProc.Tests
                         Img.SetPixel(X, Y, Y < Height / 2 ? Color.Red : Color.Blue);
                     }
                 }
-                Img.Save(InDir(Name), Format);
+                Img.Save(InDir(Name), FormatOf(Path.GetExtension(Name)));
             }
             return InDir(Name);
         }
@@ -60,13 +74,14 @@ namespace RubyTMIX_ImgPostProc.Tests
             using (Process Prog = Process.Start(new ProcessStartInfo("mono",
                 string.Join(" ", new[] { Exe }.Concat(Args).Select(A => "\"" + A + "\""))) { UseShellExecute = false }))
             {
+                bool Shown = false;
                 if (Dialog)
                 {
                     using (Process Xdo = Process.Start(new ProcessStartInfo("timeout",
                         "30 xdotool search --sync --onlyvisible --name \"" + MBT + "\" windowfocus --sync key Return") { UseShellExecute = false }))
                     {
                         Xdo.WaitForExit();
-                        Assert.True(Xdo.ExitCode == 0, "no dialog was shown");
+                        Shown = Xdo.ExitCode == 0;
                     }
                 }
                 if (!Prog.WaitForExit(30000))
@@ -74,33 +89,26 @@ namespace RubyTMIX_ImgPostProc.Tests
                     Prog.Kill();
                     Assert.Fail("the program did not end; did it show a dialog?");
                 }
+                Assert.True(Shown == Dialog, "no dialog was shown");
                 return Prog.ExitCode;
             }
         }
 
-        [Fact]
-        public void ConvertsPngToTgaBottomRowFirst()
+        [Theory]
+        [InlineData("in.png", 32)]
+        [InlineData("in.jpg", 24)]
+        public void ConvertsToTgaBottomRowFirst(string Name, byte Bpp)
         {
-            string Src = MakeImage("in.png", 8, 8, ImageFormat.Png);
-            Assert.Equal(0, Run(false, "/c", Src, InDir("out.tga"), "4", "6"));
+            Assert.Equal(0, Run(false, "/c", MakeImage(Name, 8, 8), InDir("out.tga"), "4", "6"));
             byte[] Tga = File.ReadAllBytes(InDir("out.tga"));
-            Assert.Equal(18 + 4 * 6 * 4, Tga.Length);
-            Assert.Equal(new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 6, 0, 32, 0 }, Tga.Take(18).ToArray());
-            // Pixels are B, G, R, A. The first in the file is the bottom-left one, blue; the last
-            // is the top-right one, red. Bicubic resizing blends the edges, so only the
+            int Last = Tga.Length - Bpp / 8;
+            Assert.Equal(18 + 4 * 6 * Bpp / 8, Tga.Length);
+            Assert.Equal(new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 6, 0, Bpp, 0 }, Tga.Take(18).ToArray());
+            // Pixels are B, G, R (, A). The first in the file is the bottom-left one, blue; the
+            // last is the top-right one, red. Bicubic resizing blends the edges, so only the
             // stronger channel is checked.
             Assert.True(Tga[18] > Tga[20], "first pixel is not blue");
-            Assert.True(Tga[Tga.Length - 2] > Tga[Tga.Length - 4], "last pixel is not red");
-        }
-
-        [Fact]
-        public void JpegSourceGivesTgaWithoutAlpha()
-        {
-            string Src = MakeImage("in.jpg", 8, 8, ImageFormat.Jpeg);
-            Assert.Equal(0, Run(false, "/c", Src, InDir("out.tga"), "5", "3"));
-            byte[] Tga = File.ReadAllBytes(InDir("out.tga"));
-            Assert.Equal(18 + 5 * 3 * 3, Tga.Length);
-            Assert.Equal(24, Tga[16]);
+            Assert.True(Tga[Last + 2] > Tga[Last], "last pixel is not red");
         }
 
         [Theory]
@@ -110,21 +118,19 @@ namespace RubyTMIX_ImgPostProc.Tests
         [InlineData(".tif")]
         public void OutputTypeFollowsOutputExtension(string Ext)
         {
-            string Src = MakeImage("in.tiff", 8, 8, ImageFormat.Tiff);
+            string Src = MakeImage("in.tiff", 8, 8);
             Assert.Equal(0, Run(false, "/c", Src, InDir("out" + Ext), "5", "3"));
             using (Image Out = Image.FromFile(InDir("out" + Ext)))
             {
                 Assert.Equal(new Size(5, 3), Out.Size);
-                ImageFormat Want = Ext == ".png" ? ImageFormat.Png : Ext == ".jpg" ? ImageFormat.Jpeg
-                    : Ext == ".bmp" ? ImageFormat.Bmp : ImageFormat.Tiff;
-                Assert.Equal(Want.Guid, Out.RawFormat.Guid);
+                Assert.Equal(FormatOf(Ext).Guid, Out.RawFormat.Guid);
             }
         }
 
         [Fact]
         public void UpperCaseSwitchConvertsOverTheInput()
         {
-            string Src = MakeImage("in.bmp", 8, 8, ImageFormat.Bmp);
+            string Src = MakeImage("in.bmp", 8, 8);
             Assert.Equal(0, Run(false, "/C", Src, Src, "3", "2"));
             using (Image Out = Image.FromFile(Src))
             {
@@ -139,19 +145,19 @@ namespace RubyTMIX_ImgPostProc.Tests
         [InlineData("in.png", "0", 255)]
         public void ConversionErrorsShowDialog(string Input, string Width, int Code)
         {
-            MakeImage("in.png", 8, 8, ImageFormat.Png);
-            MakeImage("in.gif", 8, 8, ImageFormat.Gif);
+            MakeImage("in.png", 8, 8);
+            MakeImage("in.gif", 8, 8);
             Assert.Equal(Code, Run(true, "/c", InDir(Input), InDir("out.tga"), Width, "4"));
         }
 
         [Fact]
         public void ListsEveryImageInFolder()
         {
-            MakeImage("a.png", 3, 4, ImageFormat.Png);
-            MakeImage("b.jpeg", 5, 6, ImageFormat.Jpeg);
-            MakeImage("c.tiff", 7, 8, ImageFormat.Tiff);
-            MakeImage("d.bmp", 9, 10, ImageFormat.Bmp);
-            MakeImage("e.gif", 2, 2, ImageFormat.Gif);
+            MakeImage("a.png", 3, 4);
+            MakeImage("b.jpeg", 5, 6);
+            MakeImage("c.tiff", 7, 8);
+            MakeImage("d.bmp", 9, 10);
+            MakeImage("e.gif", 2, 2);
             File.WriteAllText(InDir("list.txt"), "old listing\n");
             Assert.Equal(0, Run(false, "/i", Dir, InDir("list.txt")));
             Assert.Equal(new[] { "a.png|3|4", "b.jpeg|5|6", "c.tiff|7|8", "d.bmp|9|10" },
@@ -161,7 +167,7 @@ namespace RubyTMIX_ImgPostProc.Tests
         [Fact]
         public void ListingFailsOnFileThatIsNoImage()
         {
-            MakeImage("a.png", 3, 4, ImageFormat.Png);
+            MakeImage("a.png", 3, 4);
             File.WriteAllText(InDir("b.png"), "not an image");
             Assert.Equal(255, Run(true, "/i", Dir, InDir("list.txt")));
         }
