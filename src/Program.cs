@@ -63,7 +63,7 @@ namespace RubyTMIX_ImgPostProc
         /// <summary>
         /// Conversion mode. args is /c, input path, output path, width, height. Returns 0 on
         /// success, 4 for a missing input, 3 for a non-integer dimension, 6 for an unsupported
-        /// input type, and -1 for any exception.
+        /// input type, 5 for an unsupported output type, and -1 for any exception.
         /// </summary>
         static int DoConversion(string[] args)
         {
@@ -142,9 +142,10 @@ namespace RubyTMIX_ImgPostProc
                                     BW.Write(Convert.ToUInt16(OutImg.Width));
                                     BW.Write(Convert.ToUInt16(OutImg.Height));
                                     BW.Write(TgaBPP);
-                                    // A descriptor of 0 means rows run bottom to top, which is why
-                                    // the loop below starts at row DimY - 1.
-                                    BW.Write((byte) 0);
+                                    // The descriptor's low bits give the alpha bits per pixel, 8 at
+                                    // 32 bpp. Its origin bits are 0, so rows run bottom to top, which
+                                    // is why the loop below starts at row DimY - 1.
+                                    BW.Write((byte) (TgaBPP == 32 ? 8 : 0));
                                     for (int Y = DimY - 1; Y >= 0; Y--)
                                     {
                                         for (int X = 0; X < DimX; X++)
@@ -176,6 +177,11 @@ namespace RubyTMIX_ImgPostProc
                             case ".tiff":
                                 OutImg.Save(args[2], System.Drawing.Imaging.ImageFormat.Tiff);
                                 break;
+                            default:
+                                OutImg.Dispose();
+                                MessageBox.Show("'" + args[2] + "' is not a recognized output file type.",
+                                    MBT, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                return 5;
                         } // switch on file types for saving
                         OutImg.Dispose();
                         return 0;

@@ -103,7 +103,7 @@ namespace RubyTMIX_ImgPostProc.Tests
             byte[] Tga = File.ReadAllBytes(InDir("out.tga"));
             int Last = Tga.Length - Bpp / 8;
             Assert.Equal(18 + 4 * 6 * Bpp / 8, Tga.Length);
-            Assert.Equal(new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 6, 0, Bpp, 0 }, Tga.Take(18).ToArray());
+            Assert.Equal(new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 6, 0, Bpp, (byte) (Bpp == 32 ? 8 : 0) }, Tga.Take(18).ToArray());
             // Pixels are B, G, R (, A). The first in the file is the bottom-left one, blue; the
             // last is the top-right one, red. Bicubic resizing blends the edges, so only the
             // stronger channel is checked.
@@ -139,15 +139,16 @@ namespace RubyTMIX_ImgPostProc.Tests
         }
 
         [Theory]
-        [InlineData("missing.png", "4", 4)]
-        [InlineData("in.png", "four", 3)]
-        [InlineData("in.gif", "4", 6)]
-        [InlineData("in.png", "0", 255)]
-        public void ConversionErrorsShowDialog(string Input, string Width, int Code)
+        [InlineData("missing.png", "out.tga", "4", 4)]
+        [InlineData("in.png", "out.tga", "four", 3)]
+        [InlineData("in.png", "out.gif", "4", 5)]
+        [InlineData("in.gif", "out.tga", "4", 6)]
+        [InlineData("in.png", "out.tga", "0", 255)]
+        public void ConversionErrorsShowDialog(string Input, string Output, string Width, int Code)
         {
             MakeImage("in.png", 8, 8);
             MakeImage("in.gif", 8, 8);
-            Assert.Equal(Code, Run(true, "/c", InDir(Input), InDir("out.tga"), Width, "4"));
+            Assert.Equal(Code, Run(true, "/c", InDir(Input), InDir(Output), Width, "4"));
         }
 
         [Fact]
