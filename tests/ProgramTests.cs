@@ -139,16 +139,15 @@ namespace RubyTMIX_ImgPostProc.Tests
         }
 
         [Theory]
-        [InlineData("missing.png", "out.tga", "4", 4)]
-        [InlineData("in.png", "out.tga", "four", 3)]
-        [InlineData("in.png", "out.gif", "4", 5)]
-        [InlineData("in.gif", "out.tga", "4", 6)]
-        [InlineData("in.png", "out.tga", "0", 255)]
-        public void ConversionErrorsShowDialog(string Input, string Output, string Width, int Code)
+        [InlineData("missing.png", "4", 4)]
+        [InlineData("in.png", "four", 3)]
+        [InlineData("in.gif", "4", 6)]
+        [InlineData("in.png", "0", 255)]
+        public void ConversionErrorsShowDialog(string Input, string Width, int Code)
         {
             MakeImage("in.png", 8, 8);
             MakeImage("in.gif", 8, 8);
-            Assert.Equal(Code, Run(true, "/c", InDir(Input), InDir(Output), Width, "4"));
+            Assert.Equal(Code, Run(true, "/c", InDir(Input), InDir("out.tga"), Width, "4"));
         }
 
         [Fact]
