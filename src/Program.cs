@@ -114,9 +114,6 @@ namespace RubyTMIX_ImgPostProc
                         // is reported and returns -1.
                         OutImg = new Bitmap(DimX, DimY);
                         Grph = Graphics.FromImage(OutImg);
-                        // The TGA header is 18 bytes: ID length 0, no colour map, image type 2
-                        // (uncompressed true-colour), then a zeroed 5-byte colour-map spec and
-                        // zero X/Y origin.
                         Grph.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         Grph.DrawImage(SrcImg, 0, 0, DimX, DimY);
                         Grph.Dispose();
@@ -129,6 +126,9 @@ namespace RubyTMIX_ImgPostProc
                                 using (FileStream FS = File.Create(args[2]))
                                 {
                                     BinaryWriter BW = new BinaryWriter(FS);
+                                    // The TGA header is 18 bytes: ID length 0, no colour map, image type 2
+                                    // (uncompressed true-colour), then a zeroed 5-byte colour-map spec and
+                                    // zero X/Y origin.
                                     BW.Write((byte) 0);
                                     BW.Write((byte) 0);
                                     BW.Write((byte) 2);
